@@ -76,7 +76,7 @@ namespace SylaVex.Sdk.Pxml
         /// frames instead of blocking the frame splitter. The result is never null in practice,
         /// because AddListenerChannel either returns true or throws.
         /// </summary>
-        public Channel<string>? ListenerChannelGetNew(int capacity, ChannelType chnlType, int solicitedMsgId)
+        public Channel<string>? ListenerChannelGetNew(int capacity, ChannelType chnlType, int solicitedMsgId = DONT_CARE_ID)
         {
             Channel<string> chnl = Channel.CreateBounded<string>(new BoundedChannelOptions(
             capacity)
