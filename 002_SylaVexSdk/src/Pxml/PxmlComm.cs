@@ -401,7 +401,7 @@ namespace SylaVex.Sdk.Pxml
 
                     cancellationSource.CancelAfter(msTimeout);
 
-                    if (!msgWaiter.Wait(msTimeout))
+                    if (Task.WaitAny(new[] { msgWaiter }, msTimeout) < 0)
                     {
                         Debug.WriteLine("   > PxmlComm.SendAndWaitForResponse did not complete on time");
                     }
