@@ -63,14 +63,19 @@ namespace SylaVex.Sdk.Tests
         {
             using PrinterMonitor monitor = new PrinterMonitor(ADDRESS);
             BlockingCollection<string[]> received = new BlockingCollection<string[]>();
-            monitor.DisplayStatusCallback = lines => received.Add((string[])lines.Clone());
+            monitor.DisplayStatusCallback = lines => received.Add(lines);
             monitor.DisplayStatusListening = true;
             ReportUntilHeard("<status><display row=\"2\" text=\"\"/></status>", received);
 
             Printer.Report("<status><display row=\"1\" text=\"ONLINE\"/></status>");
             Printer.Report("<status><display row=\"2\" text=\"Ready\"/></status>");
+            Printer.Report("<status><display row=\"1\" text=\"PAUSED\"/></status>");
+            Printer.Report("<status><display row=\"2\" text=\"Press Feed\"/></status>");
+            string[] first = Next(received);
+            string[] second = Next(received);
 
-            Assert.Equal(new[] { "ONLINE", "Ready" }, Next(received));
+            Assert.Equal(new[] { "ONLINE", "Ready" }, first);
+            Assert.Equal(new[] { "PAUSED", "Press Feed" }, second);
             Assert.False(received.TryTake(out _, 500));
         }
 
@@ -79,10 +84,17 @@ namespace SylaVex.Sdk.Tests
         {
             using PrinterMonitor monitor = new PrinterMonitor(ADDRESS);
             BlockingCollection<string[]> received = new BlockingCollection<string[]>();
-            monitor.AlertStatusCallback = alert => received.Add((string[])alert.Clone());
+            monitor.AlertStatusCallback = alert => received.Add(alert);
             monitor.AlertStatusListening = true;
 
             Assert.Equal(new[] { "2002", "Paper Jam" }, ReportUntilHeard("<status><fault alert=\"2002\"/></status>", received));
+
+            Printer.Report("<status><fault alert=\"2001\"/></status>");
+            Printer.Report("<status><fault alert=\"2418\"/></status>");
+            string[] first = Next(received);
+            string[] second = Next(received);
+            Assert.Equal(new[] { "2001", "Paper Out" }, first);
+            Assert.Equal(new[] { "2418", "Print Head Open" }, second);
         }
     }
 }

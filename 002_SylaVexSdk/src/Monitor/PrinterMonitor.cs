@@ -37,13 +37,12 @@ namespace SylaVex.Sdk.Monitor
 
     String engineState = "";
     /// <summary>
-    /// Row 1 and row 2 of the front-panel text; the same array instance is passed to every display
-    /// callback, so later messages overwrite what a caller holds.
+    /// Row 1 and row 2 of the front-panel text; each display callback gets a copy.
     /// </summary>
     String[] displayText = new String[] {"",""};
     /// <summary>
-    /// Index 0 holds the raw alert code and index 1 its description from alertLUT; this array is
-    /// also shared with the callback.
+    /// Index 0 holds the raw alert code and index 1 its description from alertLUT; each alert
+    /// callback gets a copy.
     /// </summary>
     String[] alertText = new String[] { "", "" };
 
@@ -176,7 +175,8 @@ namespace SylaVex.Sdk.Monitor
                   displayText[1] = PxmlStringTokenizer.GetAttribute("display", "text", xmlMsg);
                   if (DisplayStatusCallback != null)
                   {
-                    SyncContext.Post(e => this.triggerCallbackForDisplayStatus(this.displayText), null);
+                    String[] newDisplayText = (String[])displayText.Clone();
+                    SyncContext.Post(e => this.triggerCallbackForDisplayStatus(newDisplayText), null);
                   }
                   break;
                 default:
@@ -204,9 +204,8 @@ namespace SylaVex.Sdk.Monitor
                       Debug.WriteLine("Unsolicited alert: alertLUT dictionary does not contain entry for key " + alertText[0] + ".");
                     if (AlertStatusCallback != null)
                     {
-                      // The lambda reads this.alertText when it runs, not when it is posted, so a
-                      // later fault can replace the values before the caller sees them.
-                      SyncContext.Post(e => this.triggerCallbackForAlertStatus(this.alertText), null);
+                      String[] newAlertText = (String[])alertText.Clone();
+                      SyncContext.Post(e => this.triggerCallbackForAlertStatus(newAlertText), null);
                     }
                   }
                   break;
