@@ -96,7 +96,8 @@ namespace SylaVex.Sdk.Comm
         /// <summary>
         /// Sends outmsg, waits up to responseStartTimeout ms for the first bytes, then reads on
         /// until what came ends with endMarker or nothing more comes for responseEndTimeout ms.
-        /// The result is empty when nothing came.
+        /// The result is empty when nothing came. Throws IOException when the printer has closed
+        /// its end.
         /// </summary>
         public byte[] WriteAndWaitForResponse(byte[] outmsg, int responseStartTimeout, int responseEndTimeout, string endMarker)
         {
@@ -114,9 +115,8 @@ namespace SylaVex.Sdk.Comm
                 int count = _stream.Read(buffer, 0, buffer.Length);
                 if (count == 0)
                 {
-                    // The printer closed its end.
                     _connected = false;
-                    break;
+                    throw new IOException("The printer closed the connection.");
                 }
 
                 response.Write(buffer, 0, count);
