@@ -48,7 +48,7 @@ namespace SylaVex.Sdk.Pxml
             if (PingStoppedResponding(ip, 60))
             {
                 // timeoutMins is turned into seconds for the wait. For example, 5 minutes gives
-                // 300 seconds, which is 60 ping rounds 5 seconds apart.
+                // 300 seconds, which is 60 ping rounds 5 seconds apart; 0 waits with no limit.
                 if (PingResponded(ip, timeoutMins * SEC_IN_MIN))
                 {
 
@@ -98,9 +98,9 @@ namespace SylaVex.Sdk.Pxml
         }
 
         /// <summary>
-        /// Pings every 5 seconds until a reply succeeds or about timeoutSecs has passed. A timeout
-        /// under 5 still allows exactly one sleep and one retry. A PingException ends the wait with
-        /// false.
+        /// Pings every 5 seconds until a reply succeeds or about timeoutSecs has passed; a
+        /// timeoutSecs of 0 pings until a reply succeeds. Any other timeout under 5 still allows
+        /// one ping and one sleep. A PingException ends the wait with false.
         /// </summary>
         private static bool PingResponded(string ip, int timeoutSecs)
         {
@@ -125,7 +125,7 @@ namespace SylaVex.Sdk.Pxml
                     totalPingAttempts--;
 
                     secondsTimeout += increment;
-                    if (reply.Status != IPStatus.Success && totalPingAttempts <= 0)
+                    if (reply.Status != IPStatus.Success && timeoutSecs != 0 && totalPingAttempts <= 0)
                     {
                         break;
                     }
