@@ -133,6 +133,19 @@ namespace SylaVex.Sdk.Tests
         }
 
         [Fact]
+        public void EndTagWithNoStartTagBeforeItIsDropped()
+        {
+            string frame = "<?xml version=\"1.0\"?>" + ENGINE_REPORT;
+            TcpConnection connection = OpenToPrinterSending("</status></pxml>" + frame, "te=\"idle\"/></status></pxml>", frame);
+            using PxmlComm comm = new PxmlComm(connection);
+            Channel<string> unsolicited = comm.ListenerChannelGetNew(10, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
+
+            Assert.Equal(ENGINE_REPORT, Next(unsolicited));
+            Assert.Equal(ENGINE_REPORT, Next(unsolicited));
+            connection.Close();
+        }
+
+        [Fact]
         public void UnansweredRequestGivesEmptyStringEveryTime()
         {
             TcpConnection connection = OpenToPrinterSending();

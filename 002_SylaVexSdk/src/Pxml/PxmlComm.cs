@@ -459,18 +459,17 @@ namespace SylaVex.Sdk.Pxml
 
                             // Find the last occurence of the start tag since its possible the pxml msg begins with new PXML tags that must be ignored.
                             // Use the "start tag nearest the end tag as the start tag to return to the msg event handler."
-                            int lastStartTagFound = _pxmlReceived.IndexOf("<pxml", startMarker + 1, endMarker - startMarker);
+                            int lastStartTagFound = _pxmlReceived.LastIndexOf("<pxml", endMarker);
                             if (lastStartTagFound >= 0)
                             {
                                 startMarker = lastStartTagFound;
                             }
 
-                            // If no start tag exists, nothing is removed from the buffer, so the
-                            // same end tag is found on every pass. This while loop would then
-                            // never exit.
-                            if (startMarker < 0)
+                            if (startMarker < 0 || startMarker > endMarker)
                             {
-                                // shouldnt get here, there should be PXML frame boundaries before getting an </pxml> end tag
+                                // No start tag comes before this end tag, as when the start of a frame was missed,
+                                // so the text up to it is dropped.
+                                _pxmlReceived = _pxmlReceived.Substring(endMarker + "</pxml>".Length);
                             }
                             else
                             {
