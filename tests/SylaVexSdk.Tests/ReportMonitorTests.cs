@@ -64,5 +64,22 @@ namespace SylaVex.Sdk.Tests
             Assert.False(chain.IsWriteOperation);
             Assert.Equal("DD", Next(received).Data);
         }
+
+        [Fact]
+        public void DisposedMonitorGetsNoMoreReports()
+        {
+            // A second user keeps the shared connection open after the monitor is disposed.
+            using RfidMonitor sharer = new RfidMonitor(ADDRESS);
+            RfidMonitor monitor = new RfidMonitor(ADDRESS);
+            BlockingCollection<RfidReport> received = new BlockingCollection<RfidReport>();
+            monitor.RfidReportCallback = report => received.Add(report);
+            monitor.RfidReportListening = true;
+            ReportUntilHeard(Rfid("version=\"1\" failure=\"false\" epc=\"3034\""), received);
+
+            monitor.Dispose();
+            Printer.Report(Rfid("version=\"1\" failure=\"false\" epc=\"4045\""));
+
+            Assert.False(received.TryTake(out _, 2000));
+        }
     }
 }

@@ -97,21 +97,22 @@ namespace SylaVex.Sdk.Monitor
         {
           Debug.WriteLine(" ODV Report Listener Enabled");
           _listenerCTS = new CancellationTokenSource();
+          var listenerCTS = _listenerCTS;
           var cancelToken = _listenerCTS.Token;
+          // The channel is requested before the task starts, so a refresh that disables listening
+          // right after enabling it finds it to disconnect; each task reads only its own channel.
+          var xmlMsgsFromPtr = _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
 
           Task listenerTask = Task.Run(async () =>
           {
             Debug.WriteLine(" ==>ODV Report Listener Entry");
-            // The channel is requested inside the task, so a refresh that disables listening right
-            // after enabling it may find _xmlMsgsFromPtr still null and skip the disconnect.
-            _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
             _xmlFilteredMsgs = new ConcurrentQueue<String>();
             // The loop ends when listening is switched off, the channel is completed by the
             // disconnect, or the token is cancelled; cancellation surfaces as an exception from
             // WaitToReadAsync, so the cleanup below runs only on the other exits.
-            while (_xmlMsgListening && await _xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))
+            while (_xmlMsgListening && await xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))
             {
-              var xmlMsg = await _xmlMsgsFromPtr.Reader.ReadAsync();
+              var xmlMsg = await xmlMsgsFromPtr.Reader.ReadAsync();
               var msgSignature = PxmlStringTokenizer.GetMsgSignature(xmlMsg);
               switch (msgSignature)
               {
@@ -138,10 +139,10 @@ namespace SylaVex.Sdk.Monitor
               Debug.WriteLine(String.Format("   ODV Report Listener Received msg id: {0}", PxmlStringTokenizer.GetMsgId(xmlMsg)));
             }//processMessages
             Debug.WriteLine(" ==>ODV Report Listener Exit");
-            if (_listenerCTS != null)
+            // Whichever of this task and the disable takes the token source from the field disposes it.
+            if (Interlocked.CompareExchange(ref _listenerCTS, null, listenerCTS) == listenerCTS)
             {
-              _listenerCTS.Dispose();
-              _listenerCTS = null;
+              listenerCTS.Dispose();
             }
           }, cancelToken);//listen until _xmlMsgListening==false
         }//if
@@ -152,8 +153,12 @@ namespace SylaVex.Sdk.Monitor
           if (_xmlMsgsFromPtr != null)
           {
             _PxmlComm.ListenerChannelDisconnectPermanently(_xmlMsgsFromPtr);
-            if (_listenerCTS != null)
-              _listenerCTS.Cancel();
+            var listenerCTS = Interlocked.Exchange(ref _listenerCTS, null);
+            if (listenerCTS != null)
+            {
+              listenerCTS.Cancel();
+              listenerCTS.Dispose();
+            }
           }
 
           Debug.WriteLine(" ODV Report Listener Disabled");
@@ -257,6 +262,8 @@ namespace SylaVex.Sdk.Monitor
         {
           // Dispose managed resources.
           Debug.WriteLine("~Finalizing object " + this.GetType().Name);
+          _odvReportListening = false;
+          MsgListenerCtrlRefresh();
           if (_sdkManagedComm)
           {
             var PxmlController = PxmlCommController.Instance;

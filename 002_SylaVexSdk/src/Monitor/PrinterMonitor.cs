@@ -153,16 +153,19 @@ namespace SylaVex.Sdk.Monitor
         {
           Debug.WriteLine(" Printer Monitor Listener Enabled");
           _listenerCTS = new CancellationTokenSource();
+          var listenerCTS = _listenerCTS;
           var cancelToken = _listenerCTS.Token;
+          // The channel is made before the task starts, so a disable that follows at once finds it;
+          // each task reads only its own channel and token source.
+          var xmlMsgsFromPtr = _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
 
           Task listenerTask = Task.Run(async () =>
           {
             Debug.WriteLine(" ==>Printer Monitor Listener Entry");
-            _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
             _xmlFilteredMsgs = new ConcurrentQueue<String>();
-            while (_ptrMsgListening && await _xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))
+            while (_ptrMsgListening && await xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))
             {
-              var xmlMsg = await _xmlMsgsFromPtr.Reader.ReadAsync();
+              var xmlMsg = await xmlMsgsFromPtr.Reader.ReadAsync();
               var msgSignature = PxmlStringTokenizer.GetMsgSignature(xmlMsg);
               switch (msgSignature)
               {
@@ -219,10 +222,10 @@ namespace SylaVex.Sdk.Monitor
               Debug.WriteLine(String.Format("   Printer Monitor Listener Received msg id: {0}", PxmlStringTokenizer.GetMsgId(xmlMsg)));
             }//processMessages
             Debug.WriteLine(" ==>Printer Monitor Listener Exit");
-            if (_listenerCTS != null)
+            // Whichever of this task and the disable takes the token source from the field disposes it.
+            if (Interlocked.CompareExchange(ref _listenerCTS, null, listenerCTS) == listenerCTS)
             {
-              _listenerCTS.Dispose();
-              _listenerCTS = null;
+              listenerCTS.Dispose();
             }
           }, cancelToken);//listen until _ptrMsgListening==false
         }//if
@@ -231,8 +234,12 @@ namespace SylaVex.Sdk.Monitor
           if (_xmlMsgsFromPtr != null)
           {
             _PxmlComm.ListenerChannelDisconnectPermanently(_xmlMsgsFromPtr);
-            if (_listenerCTS != null)
-              _listenerCTS.Cancel();
+            var listenerCTS = Interlocked.Exchange(ref _listenerCTS, null);
+            if (listenerCTS != null)
+            {
+              listenerCTS.Cancel();
+              listenerCTS.Dispose();
+            }
           }
 
           Debug.WriteLine(" Printer Monitor Listener Disabled");
@@ -409,8 +416,8 @@ namespace SylaVex.Sdk.Monitor
         if (disposing)
         {
           // Dispose managed resources.
-          if (_listenerCTS != null)
-            _listenerCTS.Cancel();
+          _engineStatusListening = _displayStatusListening = _alertStatusListening = false;
+          MsgListenerCtrlRefresh();
 
           Debug.WriteLine("~Disposing object " + this.GetType().Name);
           if (_sdkManagedComm)

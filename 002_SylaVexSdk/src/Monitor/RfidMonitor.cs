@@ -75,23 +75,24 @@ namespace SylaVex.Sdk.Monitor {
                 if (_xmlMsgListening) {
                     Debug.WriteLine(" RFID Report Listener Enabled");
                     _listenerCTS = new CancellationTokenSource();
+                    CancellationTokenSource listenerCTS = _listenerCTS;
                     CancellationToken cancelToken = _listenerCTS.Token;
+
+                    // The channel is created before the task starts, so a disable straight away
+                    // finds it to disconnect; each task reads only its own channel.
+                    Channel<string> xmlMsgsFromPtr = _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
 
                     Task.Run(async () => {
                         Debug.WriteLine(" ==>RFID Report Listener Entry");
 
-                        // The channel is created inside the task, so _xmlMsgsFromPtr may still be
-                        // null if listening is switched off straight away. In that case the
-                        // disable branch neither disconnects nor cancels.
-                        _xmlMsgsFromPtr = _PxmlComm.ListenerChannelGetNew(MAX_MSGS_FROM_PTR, PxmlComm.ChannelType.UNSOLICITED_MSGS_ONLY);
                         _xmlFilteredMsgs = new ConcurrentQueue<string>();
                         
                         // The loop ends either when listening is switched off and the next message
                         // arrives, or when the token is cancelled. Cancellation makes
                         // WaitToReadAsync throw OperationCanceledException, so in that case the
                         // cleanup below is skipped.
-                        while (_xmlMsgListening && (await _xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))) {
-                            string xmlMsg = await _xmlMsgsFromPtr.Reader.ReadAsync();
+                        while (_xmlMsgListening && (await xmlMsgsFromPtr.Reader.WaitToReadAsync(cancelToken))) {
+                            string xmlMsg = await xmlMsgsFromPtr.Reader.ReadAsync();
                             string msgSignature = PxmlStringTokenizer.GetMsgSignature(xmlMsg);
 
                             switch(msgSignature) {
@@ -168,10 +169,10 @@ namespace SylaVex.Sdk.Monitor {
 
                         Debug.WriteLine(" ==>RFID Report Listener Exit");
 
-                        // needed cleanup done
-                        if (_listenerCTS != null) {
-                            _listenerCTS.Dispose();
-                            _listenerCTS = null;
+                        // needed cleanup done; whichever of this task and the disable takes the token
+                        // source from the field disposes it
+                        if (Interlocked.CompareExchange(ref _listenerCTS, null, listenerCTS) == listenerCTS) {
+                            listenerCTS.Dispose();
                         }
                     }, cancelToken);
                 }
@@ -181,8 +182,10 @@ namespace SylaVex.Sdk.Monitor {
                     if (_xmlMsgsFromPtr != null) {
                         _PxmlComm.ListenerChannelDisconnectPermanently(_xmlMsgsFromPtr);
 
-                        if (_listenerCTS != null) {
-                            _listenerCTS.Cancel();
+                        CancellationTokenSource listenerCTS = Interlocked.Exchange(ref _listenerCTS, null);
+                        if (listenerCTS != null) {
+                            listenerCTS.Cancel();
+                            listenerCTS.Dispose();
                         }
                     }
                     Debug.WriteLine(" RFID Report Listener Disabled");
@@ -323,6 +326,8 @@ namespace SylaVex.Sdk.Monitor {
                 // finalizer, because the controller is another managed object.
                 if (disposing) {
                     Debug.WriteLine("~Finalizing object " + GetType().Name);
+                    _rfidReportListening = false;
+                    MsgListenerCtrlRefresh();
 
                     if (_sdkManagedComm) {
                         PxmlCommController cont = PxmlCommController.Instance;
