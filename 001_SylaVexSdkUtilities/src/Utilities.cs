@@ -28,9 +28,9 @@ namespace SylaVex.Sdk.Utilities
                 if (File.Exists(fileName))
                 {
                     // The file is opened before anything is written, so a file that disappears
-                    // after the existence check throws from File.Open and the finally still closes
-                    // the connection.
-                    using (BinaryReader labelFileStream = new (File.Open(fileName, FileMode.Open)))
+                    // after the existence check throws from File.OpenRead and the finally still
+                    // closes the connection.
+                    using (BinaryReader labelFileStream = new (File.OpenRead(fileName)))
                     {
                         connection.Write(labelFileStream);
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.IO;
+using System.Security;
 using SylaVex.Sdk.Comm;
 
 namespace SylaVex.Sdk.Pxml
@@ -29,7 +30,7 @@ namespace SylaVex.Sdk.Pxml
 
 
             string pxml_command = "<?xml version=\"1.0\"?>" +
-                                  $"<pxml password=\"{password}\"><reboot type=\"download\" timeout=\"2\"/></pxml>";
+                                  $"<pxml password=\"{SecurityElement.Escape(password)}\"><reboot type=\"download\" timeout=\"2\"/></pxml>";
             pxmlComm.Open();
 
             // Send the download command to the printer. We do not receive an ack for this command.
@@ -64,7 +65,7 @@ namespace SylaVex.Sdk.Pxml
                     if (File.Exists(fileLocation))
                     {
                         // Start sending the file.
-                        using (BinaryReader binaryReader = new BinaryReader(File.Open(fileLocation, FileMode.Open)))
+                        using (BinaryReader binaryReader = new BinaryReader(File.OpenRead(fileLocation)))
                         {
                             // stream accepts the firmware bytes
                             pxmlComm.Write(binaryReader);
@@ -104,7 +105,7 @@ namespace SylaVex.Sdk.Pxml
         /// </summary>
         private static bool PingResponded(string ip, int timeoutSecs)
         {
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             int increment = 5;
             // Integer division drops any remainder. For example, 62 seconds gives 12 attempts,
             // which is 60 seconds of waiting.
@@ -145,7 +146,7 @@ namespace SylaVex.Sdk.Pxml
         /// </summary>
         private static bool PingStoppedResponding(string ip, int timeoutSecs)
         {
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             int increment = 5;
             int totalPingAttempts = timeoutSecs / increment;
             int secondsTimeout = 0;

@@ -117,8 +117,7 @@ namespace SylaVex.Sdk.Pxml
         }
 
         /// <summary>
-        /// Does nothing for a channel that is not registered. The lists are searched before the
-        /// semaphore is taken, so a concurrent add or remove can race with this lookup.
+        /// Does nothing for a channel that is not registered.
         /// </summary>
         public void ListenerChannelDisconnect(Channel<string> chnlToRemove)
         {
@@ -238,19 +237,27 @@ namespace SylaVex.Sdk.Pxml
         {
             List<Channel<string>>? chnlList = null;
 
-            if (_msgListeners_Solicited.Contains(chnlToSearch))
+            _semaphoreListeners.Wait();
+            try
             {
-                chnlList = _msgListeners_Solicited;
-            }
+                if (_msgListeners_Solicited.Contains(chnlToSearch))
+                {
+                    chnlList = _msgListeners_Solicited;
+                }
 
-            else if (_msgListeners_Unsolicited.Contains(chnlToSearch))
-            {
-                chnlList = _msgListeners_Unsolicited;
-            }
+                else if (_msgListeners_Unsolicited.Contains(chnlToSearch))
+                {
+                    chnlList = _msgListeners_Unsolicited;
+                }
 
-            else if (_msgListeners_AllMsgs.Contains(chnlToSearch))
+                else if (_msgListeners_AllMsgs.Contains(chnlToSearch))
+                {
+                    chnlList = _msgListeners_AllMsgs;
+                }
+            }
+            finally
             {
-                chnlList = _msgListeners_AllMsgs;
+                _semaphoreListeners.Release();
             }
 
             return chnlList;

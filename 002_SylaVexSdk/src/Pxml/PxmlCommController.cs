@@ -186,30 +186,42 @@ namespace SylaVex.Sdk.Pxml
         }
 
         /// <summary>
-        /// UserCount, ConnectionCount and Descriptors read the dictionary without _syncLockComm, so
-        /// they can run at the same time as a create or a release.
+        /// UserCount, ConnectionCount and Descriptors read the dictionary under _syncLockComm, as a
+        /// create or a release changes it.
         /// </summary>
         public int UserCount(string commdDescriptor)
         {
-            if (_activeComms.TryGetValue(commdDescriptor, out var commInfo))
+            lock (_syncLockComm)
             {
-                return (commInfo.UserCount);
-            }
-            else
-            {
-                return 0;
+                if (_activeComms.TryGetValue(commdDescriptor, out var commInfo))
+                {
+                    return (commInfo.UserCount);
+                }
+                else
+                {
+                    return 0;
+                }
             }
         }
 
         public int ConnectionCount
         {
-            get => _activeComms.Count;
+            get
+            {
+                lock (_syncLockComm)
+                {
+                    return _activeComms.Count;
+                }
+            }
         }
 
         public List<string> Descriptors()
         {
-            List<string> descriptors = _activeComms.Keys.ToList();
-            return descriptors;
+            lock (_syncLockComm)
+            {
+                List<string> descriptors = _activeComms.Keys.ToList();
+                return descriptors;
+            }
         }
 
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 
 namespace SylaVex.Sdk.Pxml
 {
@@ -37,7 +38,7 @@ namespace SylaVex.Sdk.Pxml
             //optional
             if (!String.IsNullOrEmpty(pw))
             {
-                msgFrameHeader += " password=\"" + pw + "\"";
+                msgFrameHeader += " password=\"" + SecurityElement.Escape(pw) + "\"";
             }
 
             msgFrameHeader += ">";
