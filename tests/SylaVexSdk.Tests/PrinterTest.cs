@@ -53,8 +53,8 @@ namespace SylaVex.Sdk.Tests
         }
 
         /// <summary>
-        /// A monitor's listener registers just after its setter returns, so the first report is
-        /// repeated until a callback shows that the monitor is listening.
+        /// Reports body again every 2 s, up to 5 times, until a callback shows that the monitor is
+        /// listening, and gives what that callback got.
         /// </summary>
         protected T ReportUntilHeard<T>(string body, BlockingCollection<T> received)
         {
