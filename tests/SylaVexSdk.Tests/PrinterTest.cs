@@ -19,6 +19,16 @@ namespace SylaVex.Sdk.Tests
         protected readonly string Folder = Directory.CreateTempSubdirectory("standin-").FullName;
         protected readonly StandInPrinter Printer;
 
+        /// <summary>
+        /// The stand-in's connection loops and each PxmlComm's transceiver block a pool thread for
+        /// as long as a connection is open. On a 2-core machine the pool starts with 2 threads and
+        /// adds more slowly, so a callback could wait seconds for one.
+        /// </summary>
+        static PrinterTest()
+        {
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         protected PrinterTest(string address)
         {
             Printer = new StandInPrinter(address, Folder);
